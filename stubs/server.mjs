@@ -19,7 +19,7 @@ try { port = JSON.parse(fs.readFileSync(path.join(dataDir, 'settings.json'), 'ut
 const keyFile = path.join(dataDir, 'desk.key');
 if (!fs.existsSync(keyFile)) fs.writeFileSync(keyFile, crypto.randomBytes(16).toString('hex'));
 
-const page = `<!doctype html><html><head><meta charset="utf-8"><title>Label Automator</title></head><body>
+const page = `<!doctype html><html><head><meta charset="utf-8"></head><body>
 <h1>Dorsatec Label Automator</h1>
 <p>The labels of this desk are printed from here.</p>
 <button onclick="chrome.webview.postMessage(${JSON.stringify('pick-folder:' + dataDir).replace(/"/g, "'")})">Choose folder</button>
