@@ -93,6 +93,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public async void Navigate(string uri)
         {
+            Source = uri;
             string html;
             bool ok = true;
             try
@@ -105,12 +106,13 @@ namespace Microsoft.Web.WebView2.Core
                 html = WebUtility.HtmlEncode(ex.Message);
                 ok = false;
             }
-            Show(uri, html, ok);
+            Show(html, ok);
         }
 
         public void NavigateToString(string htmlContent)
         {
-            Show("about:blank", htmlContent, true);
+            Source = "about:blank";
+            Show(htmlContent, true);
         }
 
         public Task<string> ExecuteScriptAsync(string javaScript)
@@ -129,11 +131,10 @@ namespace Microsoft.Web.WebView2.Core
             control.View.AppendText(Environment.NewLine + line);
         }
 
-        void Show(string uri, string html, bool ok)
+        void Show(string html, bool ok)
         {
-            Source = uri;
             string text = Regex.Replace(html, "<(style|script)[^>]*>.*?</\\1>|<[^>]*>", " ", RegexOptions.Singleline | RegexOptions.IgnoreCase);
-            control.View.Text = uri + Environment.NewLine + Regex.Replace(WebUtility.HtmlDecode(text), "\\s+", " ").Trim();
+            control.View.Text = Source + Environment.NewLine + Regex.Replace(WebUtility.HtmlDecode(text), "\\s+", " ").Trim();
             control.Buttons.Controls.Clear();
             foreach (Match m in Regex.Matches(html, "chrome\\.webview\\.postMessage\\('([^']*)'\\)"))
             {
