@@ -161,7 +161,6 @@ public class WindowTests : IDisposable
         Open();
         Assert.True(ServiceTests.WaitFor(() => Source == Dashboard, 15), Source);
         Click("https://www.dorsatec.com/");
-        Thread.Sleep(2000);
         Assert.Equal(Dashboard, Source);
     }
 
