@@ -47,6 +47,7 @@ public class WindowTests : IDisposable
         Process.Start("cmd.exe", "/c sc stop DorsatecLabelAutomator").WaitForExit();
         foreach (string name in new[] { "settings.json", "desk.key" }) File.Delete(Path.Combine(DataDir, name));
         if (wroteDataDir) Directory.Delete(DataDir, true);
+        if (Directory.Exists(Home)) Directory.Delete(Home, true);
     }
 
     void StartServer()
