@@ -92,15 +92,25 @@ public class WindowTests : IDisposable
 
     string Dashboard { get { return "http://localhost:" + port + "/#desk=" + File.ReadAllText(Path.Combine(DataDir, "desk.key")) + "&/dashboard"; } }
 
-    [Fact]
-    public void TakesAFileOverThePipeFromASecondStart()
+    void OpenDashboard()
     {
-        string file = Path.Combine(Home, "second.txt");
-        Directory.CreateDirectory(Home);
-        File.WriteAllText(file, "second");
         StartServer();
         Open();
         Assert.True(ServiceTests.WaitFor(() => Source == Dashboard, 15), Source);
+    }
+
+    static string Label(string name, string text)
+    {
+        Directory.CreateDirectory(Home);
+        File.WriteAllText(Path.Combine(Home, name), text);
+        return Path.Combine(Home, name);
+    }
+
+    [Fact]
+    public void TakesAFileOverThePipeFromASecondStart()
+    {
+        string file = Label("second.txt", "second");
+        OpenDashboard();
         using (var pipe = new NamedPipeClientStream(".", "DorsatecLabelAutomatorApp", PipeDirection.Out))
         {
             pipe.Connect(3000);
@@ -113,9 +123,7 @@ public class WindowTests : IDisposable
     [Fact]
     public void OpensTheDashboardWithTheDeskKey()
     {
-        StartServer();
-        Open();
-        Assert.True(ServiceTests.WaitFor(() => Source == Dashboard, 15), Source);
+        OpenDashboard();
         Assert.Contains("Dorsatec Label Automator", Shown);
     }
 
@@ -133,11 +141,8 @@ public class WindowTests : IDisposable
     [Fact]
     public void HandsAFileFromTheCommandLineToTheViewer()
     {
-        string file = Path.Combine(Home, "label's.txt");
-        Directory.CreateDirectory(Home);
-        File.WriteAllText(file, "label");
         StartServer();
-        Open(file);
+        Open(Label("label's.txt", "label"));
         Assert.True(ServiceTests.WaitFor(() => Shown.Contains("__openFile('label\\'s.txt', 'bGFiZWw=')"), 15), Shown);
         Assert.EndsWith("&/viewer", Source);
     }
@@ -145,9 +150,7 @@ public class WindowTests : IDisposable
     [Fact]
     public void AnswersPickFolderWithNullWhenCancelled()
     {
-        StartServer();
-        Open();
-        Assert.True(ServiceTests.WaitFor(() => Source == Dashboard, 15), Source);
+        OpenDashboard();
         Click("pick-folder:" + DataDir);
         Assert.True(ServiceTests.WaitFor(() => Application.OpenForms.Count > 1, 10));
         Form dialog = Application.OpenForms[1];
@@ -158,9 +161,7 @@ public class WindowTests : IDisposable
     [Fact]
     public void SendsANewWindowLinkOutOfTheWindow()
     {
-        StartServer();
-        Open();
-        Assert.True(ServiceTests.WaitFor(() => Source == Dashboard, 15), Source);
+        OpenDashboard();
         Click("https://www.dorsatec.com/");
         Assert.Equal(Dashboard, Source);
     }
