@@ -40,8 +40,8 @@ public class LabelAutomatorService : ServiceBase
     {
         // The folder above the one this program lives in holds node\ and
         // server.mjs.
-        string serverDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
-        return Path.GetDirectoryName(serverDir);
+        string serviceDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
+        return Path.GetDirectoryName(serviceDir);
     }
 
     static string DataDir()

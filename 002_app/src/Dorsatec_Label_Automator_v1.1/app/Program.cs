@@ -157,9 +157,9 @@ internal class MainForm : Form
         try
         {
             string arch = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE") ?? "AMD64";
-            string a = arch.ToUpperInvariant() == "ARM64" ? "win-arm64" :
-                       arch.ToUpperInvariant() == "X86" ? "win-x86" : "win-x64";
-            string native = Path.Combine(appDir, "runtimes", a, "native");
+            string runtime = arch.ToUpperInvariant() == "ARM64" ? "win-arm64" :
+                             arch.ToUpperInvariant() == "X86" ? "win-x86" : "win-x64";
+            string native = Path.Combine(appDir, "runtimes", runtime, "native");
             if (Directory.Exists(native)) CoreWebView2Environment.SetLoaderDllFolderPath(native);
 
             string userData = Path.Combine(Environment.GetFolderPath(
